@@ -66,9 +66,9 @@ namespace Brarovo.Front.Api.CashRegisterServiceApp
 
                 if (!String.IsNullOrEmpty(args.ModifyConfigFileArgs))
                 {
-                    // Items of configargs are separated by '|', e.g. "filepath=c:\a.ini|Port=8080"
+                    // Items of configargs are separated by ';', e.g. "filepath=c:\a.ini;Port=8080"
                     // gives { filepath: "c:\a.ini", Port: "8080" }.
-                    var modifyArgsString = args.ModifyConfigFileArgs.Split(new[] {Char.Parse("|")},
+                    var modifyArgsString = args.ModifyConfigFileArgs.Split(new[] {Char.Parse(";")},
                         StringSplitOptions.RemoveEmptyEntries);
                     // An empty list only sets the exit code. Parsing still runs on the empty
                     // array, and the start step still follows.
