@@ -2615,9 +2615,9 @@ namespace Brarovo.Front.Api.Spark115FiscalRegister
 
             log.Info($"ReadCancelCount(). Source CancelCount text - " + countStr);
             var cancelCount = ReadIntFromBcd48(countStr);
-            // ReadIntFromBcd48 packs the digits with the first character in the high nibble, so
-            // the result is byte-reversed to match the device's byte order.
-            cancelCount = BinaryPrimitives.ReverseEndianness(cancelCount);
+            // ReadIntFromBcd48 packs the digits with the first character in the high nibble, while
+            // the device sends this 2-byte field low byte first, so its two bytes are swapped.
+            cancelCount = BinaryPrimitives.ReverseEndianness((ushort)cancelCount);
             log.Info($"ReadCancelCount(). CancelCount: {cancelCount}");
 
             return cancelCount;
@@ -2641,15 +2641,15 @@ namespace Brarovo.Front.Api.Spark115FiscalRegister
             log.Info($"ReadCancelSum(). Source CancelSum text values - " + sumStr + " - " + sumFractionalStr);
             
             var sum = ReadIntFromBcd48(sumStr);
-            sum = BinaryPrimitives.ReverseEndianness(sum);
+            sum = BinaryPrimitives.ReverseEndianness((ushort)sum);
             var sumFractional = ReadIntFromBcd48(sumFractionalStr);
             sumFractional = BinaryPrimitives.ReverseEndianness(sumFractional);
             log.Info($"ReadCancelSum(). CancelSum values: {sum} - {sumFractional}");
             
-            // The cancel sum is combined from two BCD-style fields. The integer part is multiplied
-            // by a fixed factor and the fractional field is added; the result is in coins and is
+            // The cancel sum is combined from two BCD-style fields: the 2-byte high part counts
+            // units of 2^32 and the 4-byte low part is added; the result is in coins and is
             // converted by FromCoins in the caller.
-            return sum * 232 + sumFractional;
+            return sum * 4294967296m + (uint)sumFractional;
         }
 
         /// <summary>
@@ -2679,8 +2679,8 @@ namespace Brarovo.Front.Api.Spark115FiscalRegister
         {
             var result = "";
 
-            result += ((char)(value / 16) + '0').ToString();
-            result += ((char)(value % 16) + '0').ToString();
+            result += ((char)(value / 16 + '0')).ToString();
+            result += ((char)(value % 16 + '0')).ToString();
 
             return result;
         }
