@@ -280,8 +280,7 @@ namespace Brarovo.Front.Api.Spark115FiscalRegister.Ffd
 				return transferType;
 			
 			PluginContext.Log.Error($"Invalid transfer type: {sale.TransferType}");
-			// This reuses the item category error message for an unmapped transfer type.
-			throw new DeviceException(Spark115Resources.Error_InvalidItemCategoryFormat, sale.TransferType);
+			throw new DeviceException(Spark115Resources.Error_InvalidTransferTypeFormat, sale.TransferType);
 				
 		}
 		

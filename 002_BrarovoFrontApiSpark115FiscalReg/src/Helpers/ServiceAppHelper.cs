@@ -6,8 +6,7 @@ using Brarovo.Front.Api.Data.Device.Settings;
 namespace Brarovo.Front.Api.Spark115FiscalRegister.Helpers
 {
 	/// <summary>
-	/// Builds the single quoted argument for the helper that restarts services and edits
-	/// configuration.
+	/// Builds the command line for the helper that restarts services and edits configuration.
 	/// </summary>
 	internal class ServiceAppHelper
 	{
@@ -42,7 +41,7 @@ namespace Brarovo.Front.Api.Spark115FiscalRegister.Helpers
 					resultArgs.Append(' ');
 				}
 
-				resultArgs.Append(ModifyConfigFileArg).Append(FilepathArg).Append(BundledPairDelimiter).Append(configFilePath);
+				resultArgs.Append('"').Append(ModifyConfigFileArg).Append(FilepathArg).Append(BundledPairDelimiter).Append(configFilePath);
 
 				foreach (var configSetting in modifyConfigFileArgs)
 				{
@@ -77,11 +76,14 @@ namespace Brarovo.Front.Api.Spark115FiscalRegister.Helpers
 					resultArgs.Append(BundledPairDelimiter);
 					resultArgs.Append(settingValue);
 				}
+
+				resultArgs.Append('"');
 			}
 
-			// The whole argument set is wrapped in double quotes so it reaches the helper as one
-			// argument. A '"' inside a value is not escaped.
-			return $"\"{resultArgs}\"";
+			// Only the configargs option is wrapped in double quotes, so a settings path with spaces
+			// stays one argument while the stop and start options reach the helper as arguments of
+			// their own. A '"' inside a value is not escaped.
+			return resultArgs.ToString();
 		}
 	}
 }
