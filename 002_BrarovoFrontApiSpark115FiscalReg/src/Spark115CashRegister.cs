@@ -604,7 +604,7 @@ namespace Brarovo.Front.Api.Spark115FiscalRegister
                 {
                     var discountString = CashRegisterHelper.GetJustifiedText(discountByNameText,
                         totalDiscountSum.Value, 2, width);
-                    XElement elem = new XElement("f0", discountString);
+                    XElement elem = new XElement("doc", new XElement("f0", discountString));
                     PrintXElement(elem, true);
                 }
 
@@ -612,7 +612,7 @@ namespace Brarovo.Front.Api.Spark115FiscalRegister
                 {
                     var surchargeString = CashRegisterHelper.GetJustifiedText(surchargeByNameText,
                         totalIncreaseSum.Value, 2, width);
-                    XElement elem = new XElement("f0", surchargeString);
+                    XElement elem = new XElement("doc", new XElement("f0", surchargeString));
                     PrintXElement(elem, true);
                 }
             }
@@ -990,6 +990,9 @@ namespace Brarovo.Front.Api.Spark115FiscalRegister
 
             PrepareTask(task);
 
+            // As in DoCheque, the cached registration info is cleared so that the data read after
+            // the shift closes is fresh.
+            ResetFnRegistrationInfoCached();
             int ret = 0;
             for (var i = 0; i < 3; i++)
             {
@@ -1054,6 +1057,7 @@ namespace Brarovo.Front.Api.Spark115FiscalRegister
                 return GetCashRegisterData(Spark115Resources.Message_ShiftAlreadyOpened);
             }
 
+            ResetFnRegistrationInfoCached();
             OpenShift();
 
             log.Info("DoOpenSession() - Ok");
