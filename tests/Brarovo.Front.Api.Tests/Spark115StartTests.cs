@@ -1,6 +1,8 @@
 using System.Linq;
 using Brarovo.Front.Api.Data.Device;
 using Brarovo.Front.Api.Data.Device.Settings;
+using Brarovo.Front.Api.Data.Device.Tasks;
+using Brarovo.Front.Api.Devices;
 using Brarovo.Front.Api.Spark115FiscalRegister.Resources;
 using Xunit;
 
@@ -52,6 +54,15 @@ namespace Brarovo.Front.Api.Tests
 			Assert.Equal(new[] { false, false, false, false, true, true }, info.TaxesInfo.Select(tax => tax.IsCalculated));
 			Assert.Equal("ReloadDriver", info.SupportedCommands.Single().Code);
 			Assert.False(info.CapQueryElectronicJournalByLastSession);
+		}
+
+		[Fact]
+		public void SearchSettingsFindsNoRegisterOnThisMachine()
+		{
+			var driver = (IAutosearchCashRegister)PluginHost.Create();
+
+			// No register is attached here, so no serial port answers the probe within its ten seconds.
+			Assert.Empty(driver.SearchSettings(new AutosearchDeviceSettingsTask()).Settings);
 		}
 
 		[Theory]
