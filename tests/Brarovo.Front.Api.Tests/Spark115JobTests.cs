@@ -5,6 +5,7 @@ using System.Linq;
 using System.Xml.Linq;
 using Brarovo.Front.Api.Data.Device;
 using Brarovo.Front.Api.Data.Device.Results;
+using Brarovo.Front.Api.Data.Device.Settings;
 using Brarovo.Front.Api.Data.Device.Tasks;
 using Brarovo.Front.Api.Data.Print;
 using Brarovo.Front.Api.Devices;
@@ -37,6 +38,18 @@ namespace Brarovo.Front.Api.Tests
 			var tape = SparkRegister.Tape;
 			Assert.Equal(new[] { "ОТЧЕТ ОБ ОТКРЫТИИ СМЕНЫ", Line("СМЕНА №", "1"), Line("КАССИР", Cashier), Line("ИНН КАССИРА", "500100732259") }, tape.Take(4));
 			Assert.Contains(Line("ФД", "1"), tape);
+		}
+
+		[Fact]
+		public void FullCashierNameSettingNamesTheCashierByTheUsersFullName()
+		{
+			var cashierId = Guid.NewGuid();
+			PluginHost.Operations.AddUser(cashierId, "Иван", "Петров");
+			var driver = PluginHost.Started(settings => settings.Settings.OfType<DeviceBooleanSetting>().Single().Value = true);
+
+			driver.DoOpenSession(new OpenSessionTask { CashierName = "ivan", CashierId = cashierId }, null, null);
+
+			Assert.Contains(Line("КАССИР", "Петров Иван"), SparkRegister.Tape);
 		}
 
 		[Fact]
