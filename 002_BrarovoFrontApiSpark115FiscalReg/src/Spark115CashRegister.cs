@@ -55,7 +55,7 @@ namespace Brarovo.Front.Api.Spark115FiscalRegister
         /// </summary>
         private const string SetHeaderLinesCommand = "SetHeaderLines";
 
-        private const int DefaultFont0Width = 42;
+        internal const int DefaultFont0Width = 42;
 
         private bool inited;
         private bool lastElectronicOnly;

@@ -12,8 +12,6 @@ namespace Brarovo.Front.Api.Spark115FiscalRegister
 	/// </summary>
 	public class Spark115CashRegisterFactory : ICashRegisterFactory
 	{
-		private const int DefaultFont0Width = 42;
-
 		public string CodeName => "Spark115";
 
 		public CashRegisterSettings DefaultSettings => new CashRegisterSettings
@@ -29,7 +27,7 @@ namespace Brarovo.Front.Api.Spark115FiscalRegister
 				{
 					Name = Spark115Settings.Font0WidthName,
 					Label = Spark115Resources.Font0Width,
-					Value = DefaultFont0Width
+					Value = Spark115CashRegister.DefaultFont0Width
 				},
 				new DeviceBooleanSetting
 				{
