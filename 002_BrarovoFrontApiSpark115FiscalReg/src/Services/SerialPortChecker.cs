@@ -60,9 +60,11 @@ namespace Brarovo.Front.Api.Spark115FiscalRegister.Services
 			};
 
 			var portCheckTcs = new TaskCompletionSource<int>();
-			// Cancelling the token ends the wait below, so a silent device cannot keep the probe
-			// waiting longer than the overall timeout.
-			using (cancellationToken.Register(() => portCheckTcs.TrySetCanceled()))
+			var totalBytesReceived = 0;
+			// Each baud rate waits for its share of the overall timeout, or less if the overall token
+			// is cancelled, so a silent device cannot keep the later baud rates from their turn.
+			using (var attemptCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
+			using (attemptCts.Token.Register(() => portCheckTcs.TrySetCanceled()))
 			{
 				void ComDataReceivedHandler(object sender, SerialDataReceivedEventArgs args)
 				{
@@ -73,9 +75,11 @@ namespace Brarovo.Front.Api.Spark115FiscalRegister.Services
 					var buffer = new byte[bytesReceived];
 					senderPort.Read(buffer, 0, bytesReceived);
 
-					// Only the byte count of the first chunk is compared; a reply split across
-					// several events is counted by its first part alone.
-					portCheckTcs.TrySetResult(bytesReceived);
+					// A reply may arrive over several events, so the chunks are counted together
+					// until the reply is complete.
+					var total = Interlocked.Add(ref totalBytesReceived, bytesReceived);
+					if (total >= CorrectResponseLength)
+						portCheckTcs.TrySetResult(total);
 				}
 
 				void ComErrorReceivedHandler(object sender, SerialErrorReceivedEventArgs args)
@@ -96,6 +100,7 @@ namespace Brarovo.Front.Api.Spark115FiscalRegister.Services
 					var statusRequest = new byte[] { StatusCommand };
 					serialPort.Write(statusRequest, 0, statusRequest.Length);
 
+					attemptCts.CancelAfter(TimeoutMs / baudRates.Length);
 					var bytesReceived = await portCheckTcs.Task;
 					if (bytesReceived == CorrectResponseLength)
 					{
