@@ -17,12 +17,11 @@ namespace Brarovo.Front.Api.Spark115FiscalRegister.Helpers
 
 		public static FiscalTag ParseFiscalTag(string bcd)
 		{
-			if (bcd.Length < 8)
+			if (bcd.Length < 16)
 				throw new Exception("Source too short for a valid tag.");
 
 			// The tag id sits at characters 8 to 11 and its length at 12 to 15, so the first 8
-			// characters are skipped. An input of 8 to 15 characters passes the guard above and
-			// then fails in Substring.
+			// characters are skipped.
 			var tagId = Bcd48ToNumber(bcd.Substring(8, 4));
 
 			// The length field counts bytes and each byte takes two characters, so a length of 3
