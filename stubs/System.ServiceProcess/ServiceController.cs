@@ -25,7 +25,7 @@ namespace System.ServiceProcess
 		}
 	}
 
-	public class ServiceController
+	public class ServiceController : IDisposable
 	{
 		public const string ServicesDirVariable = "SCM_SERVICES_DIR";
 
@@ -61,6 +61,13 @@ namespace System.ServiceProcess
 		public void Stop()
 		{
 			File.WriteAllText(path, ServiceControllerStatus.Stopped.ToString());
+		}
+
+		/// <summary>
+		/// A service file holds no handle, so there is nothing to release.
+		/// </summary>
+		public void Dispose()
+		{
 		}
 
 		public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)

@@ -28,7 +28,11 @@ namespace Brarovo.Front.Api.CashRegisterServiceApp.Services
             if (serviceName == null)
                 throw new ArgumentNullException(nameof(serviceName));
 
-            var service = ServiceController.GetServices().FirstOrDefault(c => c.ServiceName == serviceName);
+            var services = ServiceController.GetServices();
+            var service = services.FirstOrDefault(c => c.ServiceName == serviceName);
+            // Only the returned controller stays open, and its caller disposes it.
+            foreach (var other in services.Where(c => c != service))
+                other.Dispose();
             if (service == null)
                 throw new InvalidOperationException("Unable to locate service '" + serviceName + "'");
 
@@ -44,7 +48,7 @@ namespace Brarovo.Front.Api.CashRegisterServiceApp.Services
         {
             try
             {
-                var service = GetService(serviceName);
+                using var service = GetService(serviceName);
                 // Status is read once. Already running counts as success and Start is not called.
                 if (service.Status == ServiceControllerStatus.Running)
                 {
@@ -81,7 +85,7 @@ namespace Brarovo.Front.Api.CashRegisterServiceApp.Services
         {
             try
             {
-                var service = GetService(serviceName);
+                using var service = GetService(serviceName);
                 // Only Stopped short-circuits. Any other state, including a pending one, goes on
                 // to Stop.
                 if (service.Status == ServiceControllerStatus.Stopped)
