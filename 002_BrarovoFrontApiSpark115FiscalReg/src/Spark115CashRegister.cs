@@ -1804,7 +1804,8 @@ namespace Brarovo.Front.Api.Spark115FiscalRegister
                 }
                 catch
                 {
-                    isReloading = false;
+                    // A driver left stopped keeps the flag set, so the next PrepareTask starts it again.
+                    isReloading = !inited;
                     throw;
                 }
             }
