@@ -2231,7 +2231,7 @@ namespace Brarovo.Front.Api.Spark115FiscalRegister
             log.Info("StartDriverInternal()");
 
             // Re-entry while already initialised only updates the state. The COM object is created
-            // once per init cycle.
+            // only when there is none: a reload that stopped without releasing it reuses it.
             if (inited)
             {
                 SetState(State.Running);
@@ -2241,7 +2241,7 @@ namespace Brarovo.Front.Api.Spark115FiscalRegister
             try
             {
                 log.Info("StartDriverInternal() - CreateInstance");
-                sparkDriver = new FPSparkClass();
+                sparkDriver = sparkDriver ?? new FPSparkClass();
             }
             catch (Exception e)
             {
