@@ -2558,7 +2558,7 @@ namespace Brarovo.Front.Api.Spark115FiscalRegister
                     var vatValueRounding = CashRegisterHelper.GetSumNdsRounding(sumInCoins, vatRatePercent);
                     var vatValueRubles =
                         Helpers.CashRegisterHelper.FromCoins(vatValueRounding);
-                    if (task.IsRefund)
+                    if (task.IsRefund || task.IsProductRefund)
                     {
                         totalSum -= item.Sum.Value;
                         totalVatSum -= vatValueRubles;
