@@ -2711,14 +2711,15 @@ namespace Brarovo.Front.Api.Spark115FiscalRegister
             var encoding = Encoding.GetEncoding(codePage);
             var txtBytes = wideEncoding.GetBytes(source);
             var dstBytes = Encoding.Convert(wideEncoding, encoding, txtBytes);
-            return encoding.GetString(dstBytes);
+            // The ANSI bytes are kept one char each, so that AnsiToWideChar can read them in another codepage.
+            return new string(dstBytes.Select(b => (char)b).ToArray());
         }
 
         private static string AnsiToWideChar(string source, int codePage)
         {
             var wideEncoding = Encoding.UTF8;
             var encoding = Encoding.GetEncoding(codePage);
-            var txtBytes = encoding.GetBytes(source);
+            var txtBytes = source.Select(c => (byte)c).ToArray();
             var dstBytes = Encoding.Convert(encoding, wideEncoding, txtBytes);
             return wideEncoding.GetString(dstBytes);
         }
